@@ -75,7 +75,7 @@ namespace Diamond_Hologram_MD3DM
                 // The settings file sits next to the executable; CodeBase gives the assembly path
                 // to take the directory from.
                 string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
-                string dirName = Path.GetDirectoryName(codeBase);
+                string dirName = Path.GetDirectoryName(new Uri(codeBase).LocalPath);
 
                 reader = new StreamReader(dirName + "\\Settings.xml");
                 XmlSerializer serializer = new XmlSerializer(typeof(AppSettings));
@@ -107,7 +107,7 @@ namespace Diamond_Hologram_MD3DM
             try
             {
                 string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
-                string dirName = Path.GetDirectoryName(codeBase);
+                string dirName = Path.GetDirectoryName(new Uri(codeBase).LocalPath);
 
                 writer = new StreamWriter(dirName + "\\Settings.xml");
                 XmlSerializer serializer = new XmlSerializer(typeof(AppSettings));
