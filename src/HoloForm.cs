@@ -72,8 +72,8 @@ namespace Diamond_Hologram_MD3DM
             TextReader reader = null;
             try
             {
-                // The settings file sits next to the executable; CodeBase gives the assembly path
-                // to take the directory from.
+                // The settings file sits next to the executable; CodeBase gives the assembly's
+                // location as a URI, so the directory is taken from its local path.
                 string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
                 string dirName = Path.GetDirectoryName(new Uri(codeBase).LocalPath);
 
