@@ -121,22 +121,22 @@ namespace Diamond_Hologram_MD3DM
       // Moves the wall out to the right edge (aspect/2) and pushes it back by half its stretched
       // length (depth/4). After this the wall runs from Z = 0 to Z = depth/2.
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0.5f * aspect, 0f, 1f * 0.5f * gridDepth / 2));
-      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 2));
+      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
       // Drift 2 Left
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(-1f * aspect, 0f, 0f));
-      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 2));
+      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
       // Drift 1 Right
       device.Transform.World = Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(-0.5f, -0.5f,  0f));
       device.Transform.World *= Matrix.Scaling(new Microsoft.WindowsMobile.DirectX.Vector3(aspect, 1f * gridDepth / 2, 1f));
       device.Transform.World *= Matrix.RotationX((float)Math.PI * 0.5f);
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0f, 0.5f, 1f * 0.5f * gridDepth / 2));
-      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 2));
+      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
       // Drift 2 Right
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0f, -1f, 0f));
-      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 2));
+      device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
     }
     /// <summary>
     /// Setting the field to null makes repeated calls, and the finalizer, skip the dispose.

@@ -141,11 +141,18 @@ namespace Diamond_Hologram_MD3DM.Tests
         [Fact]
         public void RenderDrawsGridAndSpritesAndPresents()
         {
+            // The grid's buffer has room past the lines that it fills. On the phone that memory is
+            // undefined: here it holds magenta lines, which a frame must not draw.
+            CustomVertex.PositionColored[] vertices = (CustomVertex.PositionColored[])((VertexBuffer)typeof(Grid)
+                .GetField("vbGrid", Private).GetValue(Get<Grid>("grid"))).Lock(0, LockFlags.None);
+            for (int i = vertices.Length - 4; i < vertices.Length; i++)
+                vertices[i] = new CustomVertex.PositionColored(i % 2, 0.5f, 0, Color.Magenta.ToArgb());
             Call("Render");
 
             Assert.True(Get<FpsTimerTool>("fpsTimer").AverageFps > 0);
             Assert.True(CountPixels(Color.DarkGray) > 1000);
             Assert.True(CountPixels(Color.White) > 1000);
+            Assert.Equal(0, CountPixels(Color.Magenta));
         }
 
         [Fact]
