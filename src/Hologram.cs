@@ -38,13 +38,16 @@ namespace Diamond_Hologram_MD3DM
 
         /// <summary>
         /// The finalizer releases the same resources as Dispose. Dispose suppresses it so they are
-        /// not released twice.
+        /// not released twice. A constructor that threw leaves some of them null.
         /// </summary>
         ~Disc()
         {
-            disc.Dispose();
-            line.Dispose();
-            textureRedDisc.Dispose();
+            if (disc != null)
+                disc.Dispose();
+            if (line != null)
+                line.Dispose();
+            if (textureRedDisc != null)
+                textureRedDisc.Dispose();
         }
 
         VertexBuffer CreateDiscVertexBuffer(Device device)
