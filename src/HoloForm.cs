@@ -612,7 +612,7 @@ namespace Diamond_Hologram_MD3DM
             try
             {
                 if (cbCustomTexture.Checked == true && tbPath.Text != string.Empty)
-                    pictureBox1.Image = Bitmap.FromHbitmap(new Bitmap(appSettings.CustomTexturePath).GetHbitmap());
+                    pictureBox1.Image = Bitmap.FromHbitmap(new Bitmap(tbPath.Text).GetHbitmap());
                 else                
                     pictureBox1.Image = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("Diamond_Hologram_MD3DM.Resources." + appSettings.TexturePaths[cbTextures.SelectedIndex]));                
                 
