@@ -490,7 +490,8 @@ namespace Diamond_Hologram_MD3DM
                     mTexture = TextureLoader.FromFile(device, tbPath.Text);
                     // The preview is loaded from appSettings.CustomTexturePath, not tbPath.Text;
                     // the two match here because tbPath was just filled from settings.
-                    pictureBox1.Image = Bitmap.FromHbitmap(new Bitmap(appSettings.CustomTexturePath).GetHbitmap());
+                    using (Bitmap image = new Bitmap(appSettings.CustomTexturePath))
+                        pictureBox1.Image = new Bitmap(image);
 
                 }
                 catch 
@@ -612,7 +613,8 @@ namespace Diamond_Hologram_MD3DM
             try
             {
                 if (cbCustomTexture.Checked == true && tbPath.Text != string.Empty)
-                    pictureBox1.Image = Bitmap.FromHbitmap(new Bitmap(tbPath.Text).GetHbitmap());
+                    using (Bitmap image = new Bitmap(tbPath.Text))
+                        pictureBox1.Image = new Bitmap(image);
                 else                
                     pictureBox1.Image = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("Diamond_Hologram_MD3DM.Resources." + appSettings.TexturePaths[cbTextures.SelectedIndex]));                
                 
@@ -646,7 +648,8 @@ namespace Diamond_Hologram_MD3DM
                         }
                         else
                         {
-                            pictureBox1.Image = Bitmap.FromHbitmap(new Bitmap(openFileDialog1.FileName).GetHbitmap());
+                            using (Bitmap image = new Bitmap(openFileDialog1.FileName))
+                                pictureBox1.Image = new Bitmap(image);
                             tbPath.Text = openFileDialog1.FileName;
                         }
                     }
