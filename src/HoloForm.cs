@@ -483,6 +483,9 @@ namespace Diamond_Hologram_MD3DM
                 tbPath.Enabled = false;
                 cbTextures.Enabled = true;
             }
+            // A texture that an earlier tap loaded, and that no OK gave to the sprite, is released.
+            if (mTexture != sprite.MyTexture)
+                mTexture.Dispose();
             if (cbCustomTexture.Checked == true && tbPath.Text != string.Empty)
             {
                 try
@@ -559,6 +562,9 @@ namespace Diamond_Hologram_MD3DM
             appSettings.SelectedTextureIndex = cbTextures.SelectedIndex;
             appSettings.CustomTexturePath = tbPath.Text;
             appSettings.CustomTextureUsed = cbCustomTexture.Checked;
+            // The texture that the tap loaded is released; OK loads the chosen one again.
+            if (mTexture != sprite.MyTexture)
+                mTexture.Dispose();
             if (cbCustomTexture.Checked == true && tbPath.Text != string.Empty)
             {   
                 try
@@ -577,7 +583,9 @@ namespace Diamond_Hologram_MD3DM
             {
                 mTexture = TextureLoader.FromStream(device, Assembly.GetExecutingAssembly().GetManifestResourceStream("Diamond_Hologram_MD3DM.Resources." + appSettings.TexturePaths[cbTextures.SelectedIndex]));
             }
-            // Only the texture reference is swapped; the sprite object is not recreated.
+            // Only the texture is swapped, and the old one released; the sprite object is not
+            // recreated.
+            sprite.MyTexture.Dispose();
             sprite.MyTexture = mTexture;
             settingsPanel.Enabled = false;
             settingsPanel.Visible = false;
