@@ -14,11 +14,9 @@ namespace Diamond_Hologram_MD3DM
                 // make our form and run it.
                 // Alternatively could assign this to a form
                 // variable and run it from there later.
-
-                HoloForm hf = new HoloForm();
                 // The form is built inside the try, so a missing 3D capability ends in a message
                 // box, not a crash.
-                Application.Run(hf);
+                Application.Run(new HoloForm());
             }
             catch (NotSupportedException)
             {
