@@ -68,7 +68,7 @@ namespace Diamond_Hologram_MD3DM
       // Each line position reduces to i / (2 * numGridLines), with i even from 0 to 2 *
       // numGridLines. For 4 lines this gives 0, 0.25, 0.5, 0.75 and 1, so both borders are
       // included.
-      float gridIncrement = (float)(gridWidth / numGridLines);
+      float gridIncrement = gridWidth / numGridLines;
       CustomVertex.PositionColored[] vertices = (CustomVertex.PositionColored[])vb.Lock(0, 0);
       int index = 0;
       // Horizontal lines

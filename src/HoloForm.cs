@@ -131,7 +131,7 @@ namespace Diamond_Hologram_MD3DM
         protected bool InitializeGraphics()
         {
             // Set before LoadConfigSettings, because SetSpriteLocations uses it.
-            viewAspect = (float)this.Width / (float)this.Height;
+            viewAspect = (float)this.Width / this.Height;
 
             //Configure presentation parameters for the current device
             pres = new PresentParameters();
