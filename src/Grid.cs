@@ -112,7 +112,7 @@ namespace Diamond_Hologram_MD3DM
       // All four walls share this buffer. Only the world matrix changes between draw calls.
       device.SetStreamSource(0, vbGrid, 0);
       
-      // Drift 1 Left
+      // Right wall
       device.Transform.World = Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(-0.5f, -0.5f,  0f));
       // The order is center, scale, rotate, move. The scale has to come before the rotation so the
       // depth stretch lands on the Z axis after the 90° turn about Y.
@@ -123,18 +123,18 @@ namespace Diamond_Hologram_MD3DM
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0.5f * aspect, 0f, 1f * 0.5f * gridDepth / 2));
       device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
-      // Drift 2 Left
+      // Left wall
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(-1f * aspect, 0f, 0f));
       device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
-      // Drift 1 Right
+      // Top wall
       device.Transform.World = Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(-0.5f, -0.5f,  0f));
       device.Transform.World *= Matrix.Scaling(new Microsoft.WindowsMobile.DirectX.Vector3(aspect, 1f * gridDepth / 2, 1f));
       device.Transform.World *= Matrix.RotationX((float)Math.PI * 0.5f);
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0f, 0.5f, 1f * 0.5f * gridDepth / 2));
       device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
 
-      // Drift 2 Right
+      // Bottom wall
       device.Transform.World *= Matrix.Translation(new Microsoft.WindowsMobile.DirectX.Vector3(0f, -1f, 0f));
       device.DrawPrimitives(PrimitiveType.LineList, 0, 2 * (numGridLines + 1));
     }
