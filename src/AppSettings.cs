@@ -133,7 +133,7 @@ namespace Diamond_Hologram_MD3DM
       {
         Random rd = new Random();
 
-        // With a count of 0 the array is empty and the loop never runs. The float division above
+        // With a count of 0 the array is empty and the loop never runs. The float division below
         // then gives infinity, but that value is never used.
         _positions = new Vector3[_randomspriteCount];
 
